@@ -24,10 +24,13 @@ internal sealed class Install : IDisposable {
         }
     }
 
-    internal static void Write(string relative, string text) {
-        string path = Path.Combine(Root, relative);
+    internal static void Write(string relative, string text) { WriteIn(Root, relative, text); }
+
+    internal static string WriteIn(string root, string relative, string text) {
+        string path = Path.Combine(root, relative);
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.WriteAllText(path, text);
+        return path;
     }
 
     internal static LegacyWindow Start() {
@@ -61,10 +64,5 @@ public abstract class TempRoot : IDisposable {
 
     public void Dispose() { Directory.Delete(Root, true); }
 
-    internal string Write(string relative, string text) {
-        string path = Path.Combine(Root, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path));
-        File.WriteAllText(path, text);
-        return path;
-    }
+    internal string Write(string relative, string text) { return Install.WriteIn(Root, relative, text); }
 }
