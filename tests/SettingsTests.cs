@@ -9,9 +9,8 @@ public sealed class SettingsTests : TempRoot {
 
     [Fact]
     public void PlayEditsOnlyTheLanguageLineKeepsABackupAndSkipsAMatch() {
-        string settings = Path.Combine(Root, "appdata", "user_ogsr.ltx");
         string old = "\u00EF\u00BB\u00BF  g_language rus ; menu\nbind kW \u00FF\n";
-        Write("appdata/user_ogsr.ltx", "");
+        string settings = Write("appdata/user_ogsr.ltx", "");
         File.WriteAllBytes(settings, Bytes.GetBytes(old));
         GameLanguage.Apply(Root, "eng");
         Assert.Equal("\u00EF\u00BB\u00BF  g_language eng ; menu\nbind kW \u00FF\n", Bytes.GetString(File.ReadAllBytes(settings)));
