@@ -22,7 +22,7 @@ static class Program {
 internal sealed class LegacyWindow : Form {
     private static readonly Color Bar = LauncherTheme.Bar;
     private static readonly Color Paper = LauncherTheme.Paper;
-    private static readonly Color Ochre = LauncherTheme.Gold;
+    private static readonly Color Gold = LauncherTheme.Gold;
     private readonly string root = AppDomain.CurrentDomain.BaseDirectory;
     private readonly float scale;
     private readonly Rectangle startupArea;
@@ -263,7 +263,7 @@ internal sealed class LegacyWindow : Form {
             // both.
             bool selected = content.Languages[i] == choice;
             ((MetalButton)languageButtons[i]).Selected = selected;
-            languageButtons[i].ForeColor = selected ? Ochre : Paper;
+            languageButtons[i].ForeColor = selected ? Gold : Paper;
         }
         UpdatePage();
     }

@@ -228,7 +228,7 @@ internal sealed class X12Content {
 
 internal sealed class AboutPage : Panel {
     const TextFormatFlags Wrap = TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix;
-    static readonly Color Ink = LauncherTheme.Paper, Muted = Color.FromArgb(212, 207, 192), Gold = LauncherTheme.Gold;
+    static readonly Color Paper = LauncherTheme.Paper, Muted = Color.FromArgb(212, 207, 192), Gold = LauncherTheme.Gold;
     readonly float scale;
     readonly Font heading, body, title, small;
     readonly X12Content content;
@@ -253,7 +253,7 @@ internal sealed class AboutPage : Panel {
         // Scrollbar width is reserved so text never runs under it. Example at scale 1, width 800,
         // bar 17: 800 - 56 - 17 = 727.
         int margin = Px(28), innerWidth = Width - margin * 2 - SystemInformation.VerticalScrollBarWidth;
-        Label headingLabel = AddLabel(this, language.Get("about.heading"), heading, Ink, margin, Px(12), innerWidth);
+        Label headingLabel = AddLabel(this, language.Get("about.heading"), heading, Paper, margin, Px(12), innerWidth);
         AccessibleName = headingLabel.Text;
         Label intro = AddLabel(this, language.Get("about.intro"), body, Muted, margin, headingLabel.Bottom + Px(2), innerWidth);
         int y = intro.Bottom + Px(14);
@@ -278,7 +278,7 @@ internal sealed class AboutPage : Panel {
         int textWidth = width - pad * 2 - (hasButton ? buttonWidth + pad : 0);
         string name = language.Get("project." + project.Id + ".name"); if (name.Length == 0) name = project.Name;
         int nameWidth = Math.Min(textWidth, TextRenderer.MeasureText(name, title).Width + Px(4));
-        Label nameLabel = AddLabel(panel, name, title, Ink, pad, Px(8), nameWidth);
+        Label nameLabel = AddLabel(panel, name, title, Paper, pad, Px(8), nameWidth);
         int bottom = nameLabel.Bottom;
         string status = language.Get("status." + project.Status);
         if (status.Length > 0) {
