@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
-using Forms = System.Windows.Forms;
 
 static class Program {
     internal const string ProductName = "BelvaRio Launcher";
@@ -56,13 +55,12 @@ internal sealed class LegacyWindow : Form {
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
 
         startupArea = Screen.FromPoint(Cursor.Position).WorkingArea;
-        Rectangle area = startupArea;
         using (Graphics metrics = CreateGraphics()) {
             // Fit the 800×450 design into the working area of the monitor under the cursor, never
             // enlarging past the DPI factor. The area keeps a 28 px horizontal and 64 px vertical
             // margin. At 144 DPI on a 1366×728 area: min(1.5, 1.6725, 1.4756) = 1.4756, so the
             // client becomes 1180×664.
-            scale = Math.Min(metrics.DpiX / 96f, Math.Min((area.Width - 28) / 800f, (area.Height - 64) / 450f));
+            scale = Math.Min(metrics.DpiX / 96f, Math.Min((startupArea.Width - 28) / 800f, (startupArea.Height - 64) / 450f));
         }
         ClientSize = new Size(Px(800), Px(450));
         using (var stream = typeof(LegacyWindow).Assembly.GetManifestResourceStream("LegacyArtwork"))
@@ -121,7 +119,7 @@ internal sealed class LegacyWindow : Form {
         minimizeWindow.Click += delegate {
             // Move focus off the minimize button, which is not a tab stop, so the restored window
             // focuses the page's main button.
-            ActiveControl = showingAbout ? (Control)about : play;
+            ActiveControl = showingAbout ? about : play;
             WindowState = FormWindowState.Minimized;
         };
         closeWindow = MakeButton("WindowClose", 762, 4, 30, 24, 13, false);
@@ -167,7 +165,7 @@ internal sealed class LegacyWindow : Form {
     /// </summary>
     internal static Point DecodeScreenPoint(IntPtr packed) {
         long value = packed.ToInt64();
-        return new Point((int)(short)(value & 0xffff), (int)(short)((value >> 16) & 0xffff));
+        return new Point((short)(value & 0xffff), (short)((value >> 16) & 0xffff));
     }
 
     // Home shows Play and otherwise belongs to the caption; About uses ordinary client hit-testing.
@@ -297,8 +295,7 @@ internal sealed class LegacyWindow : Form {
         // Both the engine and fsgame.ltx must exist before anything is written. The message names
         // this launcher's own file.
         if (!File.Exists(game) || !File.Exists(Path.Combine(root, "fsgame.ltx"))) {
-            string shortcut = Path.GetFileName(Application.ExecutablePath);
-            ShowProblem(language.Get("ui.missingGame").Replace("{0}", shortcut));
+            ShowProblem(language.Get("ui.missingGame").Replace("{0}", Path.GetFileName(Application.ExecutablePath)));
             return;
         }
 

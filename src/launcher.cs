@@ -309,7 +309,7 @@ internal static class GameLanguage {
     /// Code page 28591 maps each byte to the char of the same value and back, so any byte sequence
     /// survives Update unchanged apart from the edited line.
     /// </summary>
-    static readonly System.Text.Encoding ByteEncoding = System.Text.Encoding.GetEncoding(28591);
+    static readonly Encoding ByteEncoding = Encoding.GetEncoding(28591);
     /// <summary>
     /// Matches every g_language line and keeps its indentation and spacing in prefix; the value
     /// stops at whitespace or ';', so a trailing comment survives.
@@ -319,7 +319,7 @@ internal static class GameLanguage {
         using (System.Security.Cryptography.SHA256 hash = System.Security.Cryptography.SHA256.Create()) {
             // The path is made absolute, stripped of a trailing backslash and upper-cased, so one
             // folder reached with different casing yields one mutex name.
-            byte[] bytes = hash.ComputeHash(System.Text.Encoding.UTF8.GetBytes(Path.GetFullPath(root).TrimEnd('\\').ToUpperInvariant()));
+            byte[] bytes = hash.ComputeHash(Encoding.UTF8.GetBytes(Path.GetFullPath(root).TrimEnd('\\').ToUpperInvariant()));
             // The hex digest keeps path backslashes out of the name; Local scopes the lock to the
             // current session.
             return new Mutex(false, "Local\\BelvaRio.Launch." + BitConverter.ToString(bytes).Replace("-", ""));
