@@ -242,7 +242,7 @@ internal sealed class AboutPage : Panel {
     Font Typeface(int size, FontStyle style) { return new Font("Segoe UI", size * scale, style, GraphicsUnit.Pixel); }
     static Label AddLabel(Control parent, string text, Font font, Color color, int x, int y, int width) {
         Label label = new Label { Text = text, Font = font, ForeColor = color, UseMnemonic = false, BackColor = Color.Transparent };
-        int height = TextRenderer.MeasureText(text, font, new Size(width, int.MaxValue), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix).Height + 2;
+        int height = TextRenderer.MeasureText(text, font, new Size(width, int.MaxValue), Wrap).Height + 2;
         label.SetBounds(x, y, width, height); parent.Controls.Add(label); return label;
     }
     internal void Populate(Language language) {
@@ -293,7 +293,7 @@ internal sealed class AboutPage : Panel {
             MetalButton button = new MetalButton { SurfaceScale = scale, WrapText = true, Name = "Open_" + project.Id, Text = action, Font = small, ForeColor = Gold, BackColor = panel.BackColor, FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand, UseMnemonic = false };
             button.FlatAppearance.BorderColor = Color.FromArgb(118, 102, 73); button.FlatAppearance.MouseOverBackColor = Color.FromArgb(65, 61, 48);
             // The card grows to fit a wrapped button, which is then centred vertically.
-            int height = Math.Max(Px(34), TextRenderer.MeasureText(action, small, new Size(buttonWidth - Px(12), int.MaxValue), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix).Height + Px(10)); panel.Height = Math.Max(panel.Height, height + Px(12)); button.SetBounds(width - pad - buttonWidth, (panel.Height - height) / 2, buttonWidth, height);
+            int height = Math.Max(Px(34), TextRenderer.MeasureText(action, small, new Size(buttonWidth - Px(12), int.MaxValue), Wrap).Height + Px(10)); panel.Height = Math.Max(panel.Height, height + Px(12)); button.SetBounds(width - pad - buttonWidth, (panel.Height - height) / 2, buttonWidth, height);
             button.Click += delegate { open(url); }; panel.Controls.Add(button);
         }
         return panel;
