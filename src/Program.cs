@@ -299,7 +299,7 @@ internal sealed class LegacyWindow : Form {
             return;
         }
 
-        // Serialise relaunches and same-directory installs before touching fsgame.ltx.
+        // Serialise relaunches and same-directory installs before touching user_ogsr.ltx.
         using (Mutex singleInstance = GameLanguage.CreateLaunchLock(root)) {
             bool owned;
             // Zero timeout so a second click reports instead of blocking. An abandoned mutex still

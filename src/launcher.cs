@@ -155,14 +155,14 @@ internal sealed class X12Content {
     private readonly Dictionary<string, string> links = new Dictionary<string, string>();
     internal X12Content(string root) {
         string x12 = Path.Combine(root, "BelvaRio");
-        XElement ctx = ReadFile(Path.Combine(x12, "projects.xml"), "x12") ?? Embedded("projects");
-        foreach (XElement link in ctx.Elements("links").Elements("link")) {
+        XElement catalog = ReadFile(Path.Combine(x12, "projects.xml"), "x12") ?? Embedded("projects");
+        foreach (XElement link in catalog.Elements("links").Elements("link")) {
             string id = (string)link.Attribute("id"); Uri u; string raw = (string)link.Attribute("url");
             // Only absolute https links with a host are stored; a project naming any other link
             // shows no button.
             if (!string.IsNullOrEmpty(id) && Uri.TryCreate(raw, UriKind.Absolute, out u) && u.Scheme == Uri.UriSchemeHttps && u.Host.Length > 0) links[id] = u.AbsoluteUri;
         }
-        foreach (XElement p in ctx.Elements("projects").Elements("project")) {
+        foreach (XElement p in catalog.Elements("projects").Elements("project")) {
             Project item = new Project(p);
             // Projects without id or name are skipped; for a repeated id the first one wins.
             if (item.Id.Length > 0 && item.Name.Length > 0 && !Projects.Any(q => q.Id == item.Id)) Projects.Add(item);
@@ -387,8 +387,8 @@ internal static class LauncherPreferences {
     /// <summary>
     /// The value must stand alone on its line; \r? accepts CRLF files.
     /// </summary>
-    static readonly Regex Language = new Regex("(?m)^language=([a-z]{2,3}(?:-[a-z0-9]{2,8})*)\\r?$", RegexOptions.CultureInvariant);
-    internal static string Read(string root) { string text = ReadText(Path.Combine(root, "appdata", "belvario-launcher.ini")); Match match = Language.Match(text); return match.Success ? match.Groups[1].Value : ""; }
+    static readonly Regex LanguageLine = new Regex("(?m)^language=([a-z]{2,3}(?:-[a-z0-9]{2,8})*)\\r?$", RegexOptions.CultureInvariant);
+    internal static string Read(string root) { string text = ReadText(Path.Combine(root, "appdata", "belvario-launcher.ini")); Match match = LanguageLine.Match(text); return match.Success ? match.Groups[1].Value : ""; }
     /// <summary>
     /// The code must be three lowercase letters followed by space, tab, ';', line end or file end.
     /// </summary>
